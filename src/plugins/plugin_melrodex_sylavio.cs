@@ -589,7 +589,7 @@ namespace plugins
 
             tcInfDeclaracaoPrestacaoServico novo_dec = _declaracaonovo;
             if (novo_dec.Servico.CodigoNbs != null)
-                env.codnbs = novo_dec.Servico.CodigoNbs.Replace(".", "0");
+                env.codnbs = novo_dec.Servico.CodigoNbs.Replace(".", "");
 
             tcInfDeclaracaoPrestacaoServico declaracao = _declaracaonovo;
             if (declaracao.IBSCBS != null && declaracao.IBSCBS.valores != null)
