@@ -1,8 +1,10 @@
+using System.Web.Services;
 using System.Web.Services.Protocols;
 
 // web services da prefeitura: o plugin usa apenas Url e ClientCertificates, o SOAP e postado por Transmite
 namespace proxy_envio
 {
+    [WebServiceBinding(Name = "webserviceBinding")]
     public class webservice : SoapHttpClientProtocol
     {
     }
@@ -10,6 +12,7 @@ namespace proxy_envio
 
 namespace proxy_hom_envio
 {
+    [WebServiceBinding(Name = "webserviceBinding")]
     public class webservice : SoapHttpClientProtocol
     {
     }
@@ -17,6 +20,7 @@ namespace proxy_hom_envio
 
 namespace proxy_consultanfse
 {
+    [WebServiceBinding(Name = "webserviceBinding")]
     public class webservice : SoapHttpClientProtocol
     {
     }
