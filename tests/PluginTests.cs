@@ -68,10 +68,10 @@ namespace tests
             File.WriteAllText("complementos.txt", File.ReadAllText("complementos.txt").Replace(de, para));
         }
 
-        private string Envia(BeltaroEnviarLoteRpsEnvio envio = null)
+        private string Envia(BeltaroEnviarLoteRpsEnvio envio = null, string endereco = null)
         {
             string resposta = "";
-            plugin.BeltaroEnviarLoteRps(envio ?? EnvioDeAmostra(), url, null, ref resposta);
+            plugin.BeltaroEnviarLoteRps(envio ?? EnvioDeAmostra(), endereco ?? url, null, ref resposta);
             return resposta;
         }
 
@@ -82,12 +82,12 @@ namespace tests
             return resposta;
         }
 
-        private string Cancela(string numero = "1")
+        private string Cancela(string numero = "1", string endereco = null)
         {
             BeltaroCancelarNfseEnvio envio = exemplo.Program.Le<BeltaroCancelarNfseEnvio>(Amostra("envelopes/cancelar.xml"));
             envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = numero;
             string resposta = "";
-            plugin.BeltaroCancelarNfse(envio, url, null, ref resposta);
+            plugin.BeltaroCancelarNfse(envio, endereco ?? url, null, ref resposta);
             return resposta;
         }
 
@@ -173,6 +173,19 @@ namespace tests
             EnvNfe env = plugin_sylavio.ConverteEnviarLoteRpsEnvio(envio);
 
             Assert.Equal(new[] { "75.00", "0" }, new[] { env.issret, env.issrec });
+        }
+
+        [Fact]
+        public void IrEInssRetidosTemBaseNoServicoEAliquotaDoValorRetido()
+        {
+            BeltaroEnviarLoteRpsEnvio envio = EnvioDeAmostra();
+            envio.ComplementoServicos[0].Servico.Valores.ValorIr = 22.50m;
+            envio.ComplementoServicos[0].Servico.Valores.ValorInss = 165m;
+
+            EnvNfe env = plugin_sylavio.ConverteEnviarLoteRpsEnvio(envio);
+
+            Assert.Equal(new[] { "1500.00", "1.50", "22.50" }, new[] { env.birrf, env.airrf, env.irrf });
+            Assert.Equal(new[] { "1500.00", "11.00", "165.00" }, new[] { env.binss, env.ainss, env.inss });
         }
 
         [Fact]
@@ -311,14 +324,28 @@ namespace tests
             Assert.Contains("<Codigo>E99</Codigo><Mensagem>Nota de controle 101 nao encontrada", ConsultaRps());
         }
 
-        [Fact]
-        public void CancelarPorControleSemAConsultaSalvaDaE99SemEnviar()
+        [Theory]
+        [InlineData("nao", "<Codigo>99</Codigo><Mensagem>Arquivo " + CNPJ + ".1 não encontrado na pasta controle!</Mensagem>")]
+        [InlineData("sim", "<Codigo>E99</Codigo><Mensagem>Erro ao cancelar a NF</Mensagem>")]
+        public void CancelarSemAConsultaSalvaDaErroSemEnviar(string porControle, string erro)
         {
-            Configura("CancelarPorNumeroDeControle;nao", "CancelarPorNumeroDeControle;sim");
+            Configura("CancelarPorNumeroDeControle;nao", "CancelarPorNumeroDeControle;" + porControle);
             Envia();
 
-            Assert.Contains("<Codigo>E99</Codigo><Mensagem>Erro ao cancelar a NF</Mensagem>", Cancela());
+            Assert.Contains(erro, Cancela());
             Assert.DoesNotContain("wsnfecancelapn.php", File.ReadAllText("integrador.log"));
+        }
+
+        [Fact]
+        public void FalhaHttpDoWebServiceDaE99ComOMotivo()
+        {
+            string endereco = url.Replace("/issqn/", "/outro/");
+            Assert.Contains("<Codigo>E99</Codigo><Mensagem>The remote server returned an error: (", Envia(null, endereco));
+
+            Configura("CancelarPorNumeroDeControle;nao", "CancelarPorNumeroDeControle;sim");
+            Envia();
+            ConsultaRps();
+            Assert.Contains("<Codigo>E99</Codigo><Mensagem>The remote server returned an error: (", Cancela("1", endereco));
         }
 
         #endregion

@@ -395,7 +395,7 @@ namespace plugins
 
             string cancelarPorNumeroDeControle = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item, "CancelarPorNumeroDeControle");
             string xmlenvio = "";
-            if (cancelarPorNumeroDeControle.Equals("sim"))
+            if (cancelarPorNumeroDeControle.Equals("sim", StringComparison.OrdinalIgnoreCase))
             {
                 xmlenvio = ConverteCancelarNfsePorNumeroControleEnvio(envio);
                 if (xmlenvio.Contains("erro"))
@@ -407,6 +407,11 @@ namespace plugins
             else
             {
                 xmlenvio = ConverteCancelarNfseEnvio(envio);
+                if (xmlenvio.StartsWith("<ListaMensagemRetorno>"))
+                {
+                    resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + xmlenvio + "</CancelarNfseResposta>";
+                    return;
+                }
             }
 
 
@@ -760,8 +765,8 @@ namespace plugins
 
             if (_servico_completo[0].Servico.Valores.ValorIr > 0)
             {
-                env.birrf = FormataDecimal(_servico_completo[0].Servico.Valores.ValorIr);
-                env.airrf = FormataDecimal(_declaracaonovo.Servico.Valores.Aliquota, "0");
+                env.birrf = FormataDecimal(_declaracaonovo.Servico.Valores.ValorServicos);
+                env.airrf = FormataDecimal(_servico_completo[0].Servico.Valores.ValorIr * 100 / _declaracaonovo.Servico.Valores.ValorServicos, "0");
                 env.irrf = FormataDecimal(_servico_completo[0].Servico.Valores.ValorIr);
             }
             else
@@ -773,8 +778,8 @@ namespace plugins
 
             if (_servico_completo[0].Servico.Valores.ValorInss > 0)
             {
-                env.binss = FormataDecimal(_servico_completo[0].Servico.Valores.ValorInss);
-                env.ainss = FormataDecimal(_declaracaonovo.Servico.Valores.Aliquota, "0");
+                env.binss = FormataDecimal(_declaracaonovo.Servico.Valores.ValorServicos);
+                env.ainss = FormataDecimal(_servico_completo[0].Servico.Valores.ValorInss * 100 / _declaracaonovo.Servico.Valores.ValorServicos, "0");
                 env.inss = FormataDecimal(_servico_completo[0].Servico.Valores.ValorInss);
             }
             else
@@ -900,6 +905,7 @@ namespace plugins
             catch
             {
                 xml = "<ListaMensagemRetorno><MensagemRetorno><Codigo>99</Codigo><Mensagem>Arquivo " + chave + " não encontrado na pasta controle!</Mensagem><Correcao>Verifique mensagem retornada</Correcao></MensagemRetorno></ListaMensagemRetorno>";
+                return xml;
             }            
 
             string env = "<soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Header/><soapenv:Body><CancelaNfe soapenv:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\">\"<soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Header/><soapenv:Body><CancelaNfe soapenv:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><usuario>" + orig.Credenciais.Usuario+ "</usuario><pass>" + orig.Credenciais.Senha+"</pass><prf>" + formataCpfCnpj(Funcoes.FunGenericas.BuscaComplementosConfigurador(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item, "CNPJPrefeitura")) + "</prf><usr>" + formataCpfCnpj(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item) + "</usr><ctr>" + gsNumeroRps.TrimStart('0') + "</ctr><tipo>2</tipo><obs>" + orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento + "</obs></CancelaNfe></soapenv:Body></soapenv:Envelope>";
@@ -982,13 +988,13 @@ namespace plugins
             byte[] data = encoding.GetBytes(env);
             request.ContentLength = data.Length;
 
-            Stream requestStream = request.GetRequestStream();
-            requestStream.Write(data, 0, data.Length);
-            requestStream.Close();
-
             string response = "";
             try
             {
+                Stream requestStream = request.GetRequestStream();
+                requestStream.Write(data, 0, data.Length);
+                requestStream.Close();
+
                 System.Net.WebResponse webresponse = request.GetResponse();
                 StreamReader reader = new StreamReader(webresponse.GetResponseStream());
                 response = reader.ReadToEnd();
@@ -997,6 +1003,8 @@ namespace plugins
             catch (WebException ex)
             {
                 Log.WriteLine("WebException: " + ex.Message);
+                // a falha volta como recusa do web service, que o chamador responde com E99 e o motivo
+                response = "<return><okk>" + System.Security.SecurityElement.Escape(ex.Message) + "</okk></return>";
             }
             return response;
         }
@@ -1024,7 +1032,7 @@ namespace plugins
 
             try
             {
-                StreamReader sr = new StreamReader(nomeArq);
+                using StreamReader sr = new StreamReader(nomeArq);
                 string linha;
                 while ((linha = sr.ReadLine()) is not null)
                 {
