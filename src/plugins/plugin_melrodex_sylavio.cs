@@ -592,14 +592,12 @@ namespace plugins
                 coddonbs = Funcoes.FunGenericas.BuscaCampoComplementoRps(orig, "CodigoNBS", infrps.IdentificacaoRps.Numero, infrps.IdentificacaoRps.Serie, infrps.IdentificacaoRps.Tipo);
             env.codnbs = (coddonbs ?? "").Replace(".", "");
 
-            tcInfDeclaracaoPrestacaoServico novo_dec = _declaracaonovo;
-            if (novo_dec.Servico.CodigoNbs != null)
-                env.codnbs = novo_dec.Servico.CodigoNbs.Replace(".", "");
+            if (_declaracaonovo.Servico.CodigoNbs != null)
+                env.codnbs = _declaracaonovo.Servico.CodigoNbs.Replace(".", "");
 
-            tcInfDeclaracaoPrestacaoServico declaracao = _declaracaonovo;
-            if (declaracao.IBSCBS != null && declaracao.IBSCBS.valores != null)
+            if (_declaracaonovo.IBSCBS != null && _declaracaonovo.IBSCBS.valores != null)
             {
-                env.clatribscbs = declaracao.IBSCBS.valores.trib.gIBSCBS.cClassTrib; // só pega do cClassTrib
+                env.clatribscbs = _declaracaonovo.IBSCBS.valores.trib.gIBSCBS.cClassTrib; // só pega do cClassTrib
             }
             else
             {
@@ -608,9 +606,9 @@ namespace plugins
 
             #region TRATA PIS / COFINS / CSLL
 
-            string retornaRetPisCofins = novo_dec.Servico.tpRetPisCofins;
+            string retornaRetPisCofins = _declaracaonovo.Servico.tpRetPisCofins;
 
-            var Valores = novo_dec.Servico.Valores;
+            var Valores = _declaracaonovo.Servico.Valores;
             var Valores_serviço2 = _servico_completo[0].Servico.Valores;
 
             decimal vlPis = Valores.ValorPis;
@@ -622,10 +620,10 @@ namespace plugins
             bool exigeCof = false;
             bool exigeCsll = false;
 
-            if (novo_dec.Tomador.IdentificacaoTomador != null &&
-            novo_dec.Tomador.IdentificacaoTomador.CpfCnpj != null &&
-            novo_dec.Tomador.IdentificacaoTomador.CpfCnpj.Item != null &&
-                novo_dec.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length > 11)
+            if (_declaracaonovo.Tomador.IdentificacaoTomador != null &&
+            _declaracaonovo.Tomador.IdentificacaoTomador.CpfCnpj != null &&
+            _declaracaonovo.Tomador.IdentificacaoTomador.CpfCnpj.Item != null &&
+                _declaracaonovo.Tomador.IdentificacaoTomador.CpfCnpj.Item.Length > 11)
             {
                 Log.WriteLine("Tomador é Pessoa Jurídica!!!");
 
@@ -751,7 +749,7 @@ namespace plugins
 
             if (exigeCsll)
             {
-                env.bcsll = FormataDecimal(novo_dec.Servico.Valores.ValorServicos, "0");
+                env.bcsll = FormataDecimal(_declaracaonovo.Servico.Valores.ValorServicos, "0");
                 env.acsll = "1.00";
                 env.csll = FormataDecimal(vlCsll, "0");
             }
