@@ -609,7 +609,7 @@ namespace plugins
             string retornaRetPisCofins = _declaracaonovo.Servico.tpRetPisCofins;
 
             var Valores = _declaracaonovo.Servico.Valores;
-            var Valores_serviço2 = _servico_completo[0].Servico.Valores;
+            var Valores_servico_completo = _servico_completo[0].Servico.Valores;
 
             decimal vlPis = Valores.ValorPis;
             decimal vlCof = Valores.ValorCofins;
@@ -684,7 +684,7 @@ namespace plugins
                 env.csll = "";
             }
             env.tipretpiscofins = retornaRetPisCofins;
-            switch (Valores_serviço2.CSTPisCofins)
+            switch (Valores_servico_completo.CSTPisCofins)
             {
                 case "00":
                     env.sittribpiscofins = "00";
@@ -722,7 +722,7 @@ namespace plugins
             }
             if (exigePis)
             {
-                env.apis = FormataDecimal(Valores_serviço2.AliquotaPis, "0");
+                env.apis = FormataDecimal(Valores_servico_completo.AliquotaPis, "0");
                 env.bpis = FormataDecimal(Base, "0");
                 env.pis = FormataDecimal(vlPis, "0");
             }
@@ -736,7 +736,7 @@ namespace plugins
 
             if (exigeCof)
             {
-                env.acofins = FormataDecimal(Valores_serviço2.AliquotaCofins, "0");
+                env.acofins = FormataDecimal(Valores_servico_completo.AliquotaCofins, "0");
                 env.bcofins = FormataDecimal(Base, "0");
                 env.cofins = FormataDecimal(vlCof, "0");
             }
